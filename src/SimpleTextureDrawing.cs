@@ -9,7 +9,7 @@ public class SimpleTextureDrawing : MonoBehaviour
 	{
 		// Needs at least two textures. The second tile sits 302 pixels down so the two 300-pixel
 		// tiles do not touch.
-		Graphics.DrawTexture(new Rect(Screen.width - 300,-2, 300, 300), aTextures[0], aMaterial);
+		Graphics.DrawTexture(new Rect(Screen.width - 300,0, 300, 300), aTextures[0], aMaterial);
 		Graphics.DrawTexture(new Rect(Screen.width - 300,302, 300, 300), aTextures[1], aMaterial);
 	}
 }
