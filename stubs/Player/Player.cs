@@ -120,7 +120,7 @@ public static class Player
     /// <summary>
     /// 用户看到的内容：每个显示中的有名元素及其文字或值，禁用的按钮和选中的行另有标记
     /// </summary>
-    public static string Show()
+    static string Show()
     {
         var text = new StringBuilder();
         foreach (var e in Displayed().Where(e => e.name != null))
