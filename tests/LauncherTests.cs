@@ -218,15 +218,16 @@ public class LauncherTests : IDisposable
     [Fact]
     public void EditServerList_KeepsEditsOnlyAfterSave()
     {
+        var edits = new[] { "set tfDomain 1 cdn.test", "set tfPort 1 8080", "set tfPort 1 70000", "set tfPriority 1 x", "click btnAddServer", "click btnRowDelete 2" };
         Boot();
-        Do("click btnConfig", "set tfDomain 1 cdn.test", "set tfPort 1 8080", "set tfPort 1 70000", "set tfPriority 1 x",
-            "click btnAddServer", "click btnRowDelete 2");
+        Do("click btnConfig");
+        Do(edits);
         Boot();
         Do("click btnConfig");
         Assert.Equal("cdn.statetreasury.example", Text("tfDomain"));
 
-        Do("set tfDomain 1 cdn.test", "set tfPort 1 8080", "set tfPort 1 70000", "set tfPriority 1 x",
-            "click btnAddServer", "click btnRowDelete 2", "click btnSave");
+        Do(edits);
+        Do("click btnSave");
         Boot();
         Do("click btnConfig");
         Assert.Equal(new[] { "cdn.test", "127.0.0.1" }, new[] { Text("tfDomain"), Text("tfDomain", 2) });

@@ -218,6 +218,7 @@ namespace YooAsset
         readonly ResourcePackage _package;
         readonly List<BundleInfo> _bundles;
         readonly ResourceDownloaderOptions _options;
+        readonly long _totalBytes;
         long _currentBytes;
 
         public event Action<DownloadFileStartedEventArgs> DownloadFileStarted;
@@ -230,6 +231,7 @@ namespace YooAsset
             _package = package;
             _bundles = bundles;
             _options = options;
+            _totalBytes = bundles.Sum(b => b.Size);
         }
 
         public int TotalDownloadCount => _bundles.Count;
@@ -278,12 +280,11 @@ namespace YooAsset
                     }
                 }
                 _currentBytes += bundle.Size;
-                var total = _bundles.Sum(b => b.Size);
                 DownloadProgressChanged?.Invoke(new DownloadProgressChangedEventArgs
                 {
-                    TotalDownloadBytes = total,
+                    TotalDownloadBytes = _totalBytes,
                     CurrentDownloadBytes = _currentBytes,
-                    Progress = total == 0 ? 1 : (float)_currentBytes / total
+                    Progress = _totalBytes == 0 ? 1 : (float)_currentBytes / _totalBytes
                 });
             }
             finally
