@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UIElements;
 
 public class ConfigUI : LocalUIBase
@@ -49,7 +51,7 @@ public class ConfigUI : LocalUIBase
         // Show runs after the scheduled call.
         if (_setup || Root == null) return;
         _setup = true;
-      _rowTemplate = RowTemplate;
+        _rowTemplate = RowTemplate;
 
         _svServers = Root.Q<ScrollView>("svServers");
         _veServerList = Root.Q<VisualElement>("veServerList");
@@ -255,7 +257,7 @@ public class ConfigUI : LocalUIBase
     // ===== 两个顶级按钮：分别测速并选中 =====
 
     /// <summary>
-    /// 点"下载服测速测速"：并发探测所有 IsWebAPI==false 的下载服，
+    /// 点"下载服测速"：并发探测所有 IsWebAPI==false 的下载服，
     /// 选出 LastValidityPeriodTestTimeMS 最快的写回下载服索引（登录服索引不变）。
     /// </summary>
     private async void RunUpdateSpeedTest()
@@ -477,7 +479,7 @@ public class ConfigUI : LocalUIBase
         StartCoroutine(UploadLogCoroutine(url, prev));
     }
 
-    private System.Collections.IEnumerator UploadLogCoroutine(string url, string prev)
+    private IEnumerator UploadLogCoroutine(string url, string prev)
     {
         byte[] bytes;
         try
@@ -493,15 +495,15 @@ public class ConfigUI : LocalUIBase
             yield break;
         }
 
-        var form = new System.Collections.Generic.List<UnityEngine.Networking.IMultipartFormSection>();
-        form.Add(new UnityEngine.Networking.MultipartFormFileSection("file", bytes, "Player.prev.log", "text/plain"));
+        var form = new List<IMultipartFormSection>();
+        form.Add(new MultipartFormFileSection("file", bytes, "Player.prev.log", "text/plain"));
 
         // The request is disposed when the coroutine ends, including when the component is
         // disabled or destroyed mid-upload.
-        using var req = UnityEngine.Networking.UnityWebRequest.Post(url, form);
+        using var req = UnityWebRequest.Post(url, form);
         yield return req.SendWebRequest();
 
-        if (req.result == UnityEngine.Networking.UnityWebRequest.Result.Success)
+        if (req.result == UnityWebRequest.Result.Success)
         {
             if (_lblProgress != null)
                 _lblProgress.text += "日志上传成功。\n";
